@@ -260,6 +260,17 @@ namespace Torritix.Client.Framework.UserProcess
         [Obsolete("This property is DEPRECATED in favor of <see cref=\"GetRunningMutexName(IAgentConfig)\"/> or <see cref=\"GetRunningMutexName(Guid)\"")]
         public string RunningMutexName => MutexHelper.GetRunningMutexName(config.UserProcessMutexGuid);
 
+        /// <summary>
+        /// Runs with the XML config file given on the command line, logging to UserProcess.log
+        /// beside the program.
+        /// </summary>
+        public static bool Run(string configFile)
+        {
+            var config = (AgentConfig)XmlHelper.DeserializeObject(typeof(AgentConfig), File.ReadAllText(configFile));
+            var logFile = new LogFile(Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), "UserProcess.log"));
+            return Run(new Log("UserProc", logFile), logFile, config);
+        }
+
         // for running in Win32 (a.k.a non-Console app)
         public static bool Run(Log log, LogFile logFile, IAgentConfig config)
         {

@@ -1,7 +1,7 @@
 using Torritix.Client.Framework.Common;
 using Torritix.Client.Framework.Interfaces;
 using Torritix.Client.Framework.Security;
-using Torritix.Client.Framework.UxLib;
+using Torritix.Client.Framework.UXLib;
 using System.Threading;
 using Torritix.Client.Framework.Plugin.UserProcess;
 using System.Timers;

@@ -1,0 +1,12 @@
+using System;
+
+namespace Torritix.Client.Framework.Common.Exceptions
+{
+    public class RedirectionDetectionException : Exception
+    {
+        public RedirectionDetectionException(string message)
+            : base(message)
+        {
+        }
+    }
+}
