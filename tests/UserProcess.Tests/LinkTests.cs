@@ -1,0 +1,92 @@
+using System;
+using System.IO;
+using System.Text.RegularExpressions;
+using System.Threading;
+using Torritix.Client.Framework.Common;
+using Xunit;
+
+namespace Torritix.Client.Framework.UserProcess.Tests
+{
+    /// <summary>UserProcess.Run on a thread, with the AgentHost stand-in as the service.</summary>
+    public class LinkTests
+    {
+        private readonly StringWriter output = new();
+        private readonly TextWriter hostOutput;
+        private readonly AgentHost.AgentHost host;
+        private readonly AgentConfig config;
+
+        public LinkTests()
+        {
+            hostOutput = TextWriter.Synchronized(output);
+            config = new AgentConfig
+            {
+                ServiceName = "Test" + Guid.NewGuid().ToString("N"),
+                UserProcessMutexGuid = Guid.NewGuid(),
+                PluginWildcards = new[] { "UserProcess.Tests.dll" }
+            };
+            host = new AgentHost.AgentHost(config.ServiceName, hostOutput);
+            host.Start();
+        }
+
+        [Fact]
+        public void SyncRequestIsAnsweredAndStopEndsRun()
+        {
+            Thread run = StartRun();
+
+            host.Send($"sync|{TestPlugin.Id}|5|hello|42");
+            WaitForOutput("response 5 hello/Int32");
+            var logFile = new LogFile(Path.GetTempFileName());
+            Assert.True(UserProcess.Run(new Log("Second", logFile), logFile, config));
+
+            host.Send("stop");
+            Assert.True(run.Join(TimeSpan.FromSeconds(30)));
+            Assert.True(TestPlugin.Stopped);
+        }
+
+        [Fact]
+        public void WhileASyncRequestBlocksADuplicateIsDroppedAndAsyncRuns()
+        {
+            Thread run = StartRun();
+            TestPlugin.Release.Reset();
+
+            host.Send($"sync|{TestPlugin.Id}|1");
+            host.Send($"sync|{TestPlugin.Id}|2|queued");
+            host.Send($"sync|{TestPlugin.Id}|2|queued");
+            host.Send($"async|{TestPlugin.Id}|3|async");
+            WaitForOutput("response 3 async/");
+            Assert.DoesNotContain("response 2", Output);
+
+            TestPlugin.Release.Set();
+            WaitForOutput("response 2 queued/");
+            host.Send("stop");
+            Assert.True(run.Join(TimeSpan.FromSeconds(30)));
+            Assert.Single(Regex.Matches(Output, "response 2 "));
+        }
+
+        /// <summary>The synchronized writer locks itself while it writes.</summary>
+        private string Output
+        {
+            get
+            {
+                lock (hostOutput)
+                {
+                    return output.ToString();
+                }
+            }
+        }
+
+        private Thread StartRun()
+        {
+            var logFile = new LogFile(Path.GetTempFileName());
+            var run = new Thread(() => UserProcess.Run(new Log("UserProc", logFile), logFile, config)) { IsBackground = true };
+            run.Start();
+            WaitForOutput("connected session=");
+            return run;
+        }
+
+        private void WaitForOutput(string text)
+        {
+            Wait.For(() => Output.Contains(text), text);
+        }
+    }
+}
