@@ -56,11 +56,13 @@ namespace Torritix.Client.Framework.UserProcess.Tests
         public void AMessageBoxClosesOnCloseMessageBoxFromAnotherThread()
         {
             var plugin = CanShowUI(new BaseUserProcessPlugin(CreateUserProcess()));
-            Thread shown = ShowOnStaThread(() => Send(plugin, UserRequest.DisplayMessageBox, "Header", "Body"));
+            Exception error = null;
+            Thread shown = ShowOnStaThread(() => error = Record.Exception(() => Send(plugin, UserRequest.DisplayMessageBox, "Header", "Body")));
             Wait.For(() => Application.OpenForms.Cast<Form>().Any(form => form.Text == "Header" && form.Visible), "the message box");
 
             Send(plugin, UserRequest.CloseMessageBox, null, null);
             Assert.True(shown.Join(TimeSpan.FromSeconds(10)));
+            Assert.Null(error);
         }
 
         [Fact]
