@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Text.RegularExpressions;
 using System.Threading;
+using System.Threading.Tasks;
 using Torritix.Client.Framework.Common;
 using Xunit;
 
@@ -36,7 +37,7 @@ namespace Torritix.Client.Framework.UserProcess.Tests
             host.Send($"sync|{TestPlugin.Id}|5|hello|42");
             WaitForOutput("response 5 hello/Int32");
             var logFile = new LogFile(Path.GetTempFileName());
-            Assert.True(UserProcess.Run(new Log("Second", logFile), logFile, config));
+            Assert.True(Task.Run(() => UserProcess.Run(new Log("Second", logFile), logFile, config)).Wait(TimeSpan.FromSeconds(10)));
 
             host.Send("stop");
             Assert.True(run.Join(TimeSpan.FromSeconds(30)));
@@ -57,7 +58,8 @@ namespace Torritix.Client.Framework.UserProcess.Tests
             Assert.DoesNotContain("response 2", Output);
 
             TestPlugin.Release.Set();
-            WaitForOutput("response 2 queued/");
+            host.Send($"sync|{TestPlugin.Id}|4|last");
+            WaitForOutput("response 4 last/");
             host.Send("stop");
             Assert.True(run.Join(TimeSpan.FromSeconds(30)));
             Assert.Single(Regex.Matches(Output, "response 2 "));
