@@ -50,7 +50,7 @@ namespace Torritix.RPC.Management.JsonRPC
             lock (published)
             {
                 published.Add(new KeyValuePair<Type, object>(type, obj));
-                rpc?.AddLocalRpcTarget(type, obj, new JsonRpcTargetOptions { MethodNameTransform = name => $"{type.Name}.{name}" });
+                rpc?.AddLocalRpcTarget(type, obj, new JsonRpcTargetOptions { MethodNameTransform = MethodNames(type) });
             }
 
             return Task.CompletedTask;
@@ -63,7 +63,7 @@ namespace Torritix.RPC.Management.JsonRPC
 
         public Task<object> GetInterfaceAsync(Type type)
         {
-            return Task.FromResult(rpc.Attach(type, new JsonRpcProxyOptions { MethodNameTransform = name => $"{type.Name}.{name}" }));
+            return Task.FromResult(rpc.Attach(type, new JsonRpcProxyOptions { MethodNameTransform = MethodNames(type) }));
         }
 
         /// <summary>
@@ -73,7 +73,14 @@ namespace Torritix.RPC.Management.JsonRPC
         public void Dispose()
         {
             cancel.Cancel();
-            JsonRpc link = rpc;
+            JsonRpc link;
+            lock (published)
+            {
+                // The link is made under this lock after a last look at the cancellation, so it is
+                // either not made or seen here.
+                link = rpc;
+            }
+
             _ = Task.Run(() => link?.Dispose());
         }
 
@@ -115,7 +122,7 @@ namespace Torritix.RPC.Management.JsonRPC
                 rpc.AddLocalRpcMethod("IsInterfaceAvailable", new Func<string, bool>(IsPublished));
                 foreach (KeyValuePair<Type, object> item in published)
                 {
-                    rpc.AddLocalRpcTarget(item.Key, item.Value, new JsonRpcTargetOptions { MethodNameTransform = name => $"{item.Key.Name}.{name}" });
+                    rpc.AddLocalRpcTarget(item.Key, item.Value, new JsonRpcTargetOptions { MethodNameTransform = MethodNames(item.Key) });
                 }
 
                 rpc.StartListening();
@@ -136,6 +143,12 @@ namespace Torritix.RPC.Management.JsonRPC
             {
                 RpcDisconnectedEvent?.Invoke(this, EventArgs.Empty);
             }
+        }
+
+        /// <summary>Each published interface's methods are named Interface.Method on both sides.</summary>
+        private static Func<string, string> MethodNames(Type type)
+        {
+            return name => $"{type.Name}.{name}";
         }
 
         private bool IsPublished(string fullName)
