@@ -1,6 +1,7 @@
 // Stand-in for the maker's JSON-RPC management library: one JSON-RPC link over a stream, handing
 // on to StreamJsonRpc (header-delimited JSON). Both the user process and the AgentHost stand-in use it.
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
@@ -25,6 +26,7 @@ namespace Torritix.RPC.Management.JsonRPC
         private readonly TraceSource traceSource;
         private readonly CancellationTokenSource cancel = new();
         private readonly List<KeyValuePair<Type, object>> published = new();
+        private readonly OrderedContext dispatch = new();
         private JsonRpc rpc;
 
         public JsonRpcManagement(Guid id, string uri, Func<CancellationToken, Task<Stream>> connect, TraceSource traceSource)
@@ -81,7 +83,11 @@ namespace Torritix.RPC.Management.JsonRPC
                 link = rpc;
             }
 
-            _ = Task.Run(() => link?.Dispose());
+            _ = Task.Run(() =>
+            {
+                link?.Dispose();
+                dispatch.Dispose();
+            });
         }
 
         private async Task RunAsync()
@@ -117,7 +123,8 @@ namespace Torritix.RPC.Management.JsonRPC
                 rpc = new JsonRpc(new HeaderDelimitedMessageHandler(stream, stream, formatter))
                 {
                     TraceSource = traceSource,
-                    AllowModificationWhileListening = true
+                    AllowModificationWhileListening = true,
+                    SynchronizationContext = dispatch
                 };
                 rpc.AddLocalRpcMethod("IsInterfaceAvailable", new Func<string, bool>(IsPublished));
                 foreach (KeyValuePair<Type, object> item in published)
@@ -156,6 +163,48 @@ namespace Torritix.RPC.Management.JsonRPC
             lock (published)
             {
                 return published.Exists(item => item.Key.FullName == fullName);
+            }
+        }
+
+        /// <summary>
+        /// Runs the incoming calls in order on one background thread, as StreamJsonRpc's own context
+        /// does, except that a call still running when the process exits is ended quietly: under Mono
+        /// the abort at exit made StreamJsonRpc's context fail the whole process.
+        /// </summary>
+        private sealed class OrderedContext : SynchronizationContext, IDisposable
+        {
+            private readonly BlockingCollection<KeyValuePair<SendOrPostCallback, object>> calls = new();
+
+            public OrderedContext()
+            {
+                new Thread(Run) { Name = "JsonRpc dispatch", IsBackground = true }.Start();
+            }
+
+            /// <summary>What is posted once the link has closed runs on the thread pool.</summary>
+            public override void Post(SendOrPostCallback d, object state)
+            {
+                try
+                {
+                    calls.Add(new KeyValuePair<SendOrPostCallback, object>(d, state));
+                }
+                catch (InvalidOperationException)
+                {
+                    ThreadPool.QueueUserWorkItem(_ => d(state));
+                }
+            }
+
+            public void Dispose()
+            {
+                calls.CompleteAdding();
+            }
+
+            private void Run()
+            {
+                SetSynchronizationContext(this);
+                foreach (KeyValuePair<SendOrPostCallback, object> call in calls.GetConsumingEnumerable())
+                {
+                    call.Key(call.Value);
+                }
             }
         }
 
