@@ -259,11 +259,12 @@ namespace Torritix.Client.Framework.UserProcess
                 if (mutexCreated)
                 {
                     // create the message box dialog
-                    messageBoxDialog = CreateMessageBoxDialog(str2, str1, UXDialogButtons.Ok);
+                    IMessageBoxDialog dialog = messageBoxDialog = CreateMessageBoxDialog(str2, str1, UXDialogButtons.Ok);
                     // ShowDialog blocks this request until the user closes the box or
-                    // CloseMessageBox runs on another request.
-                    messageBoxDialog.ShowDialog();
-                    messageBoxDialog.Dispose();
+                    // CloseMessageBox runs on another request and clears the field, so the local
+                    // is what gets disposed.
+                    dialog.ShowDialog();
+                    dialog.Dispose();
                     messageBoxDialog = null;
                 }
             }
@@ -295,10 +296,11 @@ namespace Torritix.Client.Framework.UserProcess
             {
                 if (mutexCreated)
                 {
-                    // Reboot and shutdown share the dialog; bShutdown picks the variant.
-                    rebootDialog = CreateRebootDialog(str, bShutdown, settings);
-                    rebootDialog.ShowDialog();
-                    rebootDialog.Dispose();
+                    // Reboot and shutdown share the dialog; bShutdown picks the variant. CancelReboot
+                    // may clear the field while it shows, so the local is what gets disposed.
+                    IRebootDialog dialog = rebootDialog = CreateRebootDialog(str, bShutdown, settings);
+                    dialog.ShowDialog();
+                    dialog.Dispose();
                     rebootDialog = null;
                 }
             }

@@ -66,7 +66,7 @@ namespace Torritix.Client.Framework.UserProcess
 
             // create plugin loader and load plugins from wherever we 
             // plan on storing local user process plugins
-            pluginLoader = PluginManagerLoaderFactory.Create(config.UserProcessPluginLoaderType, pluginManagerConfig, log);
+            pluginLoader = PluginManagerLoaderFactory.Create(config.UserProcessPluginLoaderType, pluginManagerConfig, this.log);
             //Create an event manager object to hold a list of registered events. 
             eventManager = new EventManager();
 
@@ -100,7 +100,7 @@ namespace Torritix.Client.Framework.UserProcess
             userServiceClient = new UserServiceClient(
                 config,
                 settings,
-                log,
+                this.log,
                 AgentInfo.GetUserServicePipeName(config.ServiceName),
                 OnProcessRequest, // used to received requests from the service
                 OnStop); // used to receive a stop event from the service
@@ -173,7 +173,8 @@ namespace Torritix.Client.Framework.UserProcess
         public void Dispose()
         {
             // The client is disposed before syncEvent so nothing signals an event that is already
-            // disposed. The PowerModeChanged subscription is not removed here.
+            // disposed, and a later power event no longer reaches this object.
+            SystemEvents.PowerModeChanged -= OnPowerModeChanged;
             if (this.userServiceClient != null)
             {
                 this.userServiceClient.Dispose();
@@ -362,6 +363,7 @@ namespace Torritix.Client.Framework.UserProcess
                 .AddDirectory(Path.GetDirectoryName(asm.Location), config.PluginWildcards)
                 .AddRegistry(plugBaseKey)
                 .Build();
+            plugBaseKey?.Close();
 
             pluginLoader.SetupPluginsFromSources<IUserProcessPlugin>(pluginSources);
 
@@ -610,6 +612,9 @@ namespace Torritix.Client.Framework.UserProcess
             while (bAbort == false)
             {
                 syncEvent.WaitOne();
+                // reset the event before the queue is read, so a request queued while it is
+                // drained signals the next pass
+                syncEvent.Reset();
 
                 // bAbort is checked again after the wait because Stop and OnStop set the flag
                 // before signalling, so a wake caused by a stop must not drain the queue.
@@ -653,8 +658,6 @@ namespace Torritix.Client.Framework.UserProcess
                         }
                     }
                     while (bAbort == false && data != null);
-                    // reset the event
-                    syncEvent.Reset();
                 }
             }
 

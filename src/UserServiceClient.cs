@@ -67,8 +67,8 @@ namespace Torritix.Client.Framework.UserProcess
 
         public void Dispose()
         {
-            if (clientManagement != null)
-                Close();
+            // Close also stops the thread when no client is set up, e.g. after a failed setup.
+            Close();
 
             if (wakeUpEvent != null)
                 wakeUpEvent.Close();
@@ -289,9 +289,11 @@ namespace Torritix.Client.Framework.UserProcess
             }
             catch (Exception ex)
             {
-                // A setup failure is only logged here; clientManagement can be left null, so the
-                // thread loop tries SetupClient again on its next pass.
+                // A setup failure is logged and the client, half built or the one that dropped,
+                // is let go, so the thread loop tries SetupClient again on its next pass.
                 Log?.Error(ex, "RPC setup failed");
+                clientManagement?.Dispose();
+                clientManagement = null;
                 State = ConnectionState.Faulted;
                 LastUpdate = DateTime.Now;
             }

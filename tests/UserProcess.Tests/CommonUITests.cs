@@ -52,15 +52,17 @@ namespace Torritix.Client.Framework.UserProcess.Tests
             Assert.Equal(1, plugin.Shown);
         }
 
-        [Fact]
-        public void AMessageBoxClosesOnCloseMessageBoxFromAnotherThread()
+        [Theory]
+        [InlineData(UserRequest.DisplayMessageBox, "Header", UserRequest.CloseMessageBox)]
+        [InlineData(UserRequest.Reboot, "<RebootSettings><Timeout>30</Timeout></RebootSettings>", UserRequest.CancelReboot)]
+        public void AMessageBoxOrRestartNoticeClosesFromAnotherThread(UserRequest show, string param1, UserRequest close)
         {
             var plugin = CanShowUI(new BaseUserProcessPlugin(CreateUserProcess()));
             Exception error = null;
-            Thread shown = ShowOnStaThread(() => error = Record.Exception(() => Send(plugin, UserRequest.DisplayMessageBox, "Header", "Body")));
-            Wait.For(() => Application.OpenForms.Cast<Form>().Any(form => form.Text == "Header" && form.Visible), "the message box");
+            Thread shown = ShowOnStaThread(() => error = Record.Exception(() => Send(plugin, show, param1, "Body")));
+            Wait.For(() => Application.OpenForms.Cast<Form>().Any(form => form.Visible), "the dialog");
 
-            Send(plugin, UserRequest.CloseMessageBox, null, null);
+            Send(plugin, close, null, null);
             Assert.True(shown.Join(TimeSpan.FromSeconds(10)));
             Assert.Null(error);
         }

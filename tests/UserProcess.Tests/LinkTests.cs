@@ -4,6 +4,7 @@ using System.Text.RegularExpressions;
 using System.Threading;
 using System.Threading.Tasks;
 using Torritix.Client.Framework.Common;
+using Torritix.Client.Framework.Interfaces;
 using Xunit;
 
 namespace Torritix.Client.Framework.UserProcess.Tests
@@ -65,6 +66,30 @@ namespace Torritix.Client.Framework.UserProcess.Tests
             Assert.Single(Regex.Matches(Output, "response 2 "));
         }
 
+        [Fact]
+        public void AFailedSetupIsRetriedAndDisposeStillStopsTheClient()
+        {
+            var settings = new BrokenSettings();
+            var logFile = new LogFile(Path.GetTempFileName());
+            var client = new UserServiceClient(config, settings, new Log("Client", logFile), AgentInfo.GetUserServicePipeName(config.ServiceName), delegate { }, delegate { }) { TimeBetweenPings = 100 };
+            client.StartThread();
+            WaitForOutput("connected session=");
+
+            // the link drops and the new setup fails: the client is rebuilt once settings are read again
+            settings.Broken = true;
+            host.Dispose();
+            Wait.For(() => client.State == UserServiceClient.ConnectionState.Faulted, "the failed setup");
+            settings.Broken = false;
+            host.Start();
+            Wait.For(() => Regex.Matches(Output, "connected session=").Count == 2, "the reconnect");
+
+            settings.Broken = true;
+            host.Dispose();
+            Wait.For(() => client.State == UserServiceClient.ConnectionState.Faulted, "the failed setup");
+            client.Dispose();
+            Assert.Equal(UserServiceClient.ConnectionState.Disconnected, client.State);
+        }
+
         /// <summary>The synchronized writer locks itself while it writes.</summary>
         private string Output
         {
@@ -89,6 +114,23 @@ namespace Torritix.Client.Framework.UserProcess.Tests
         private void WaitForOutput(string text)
         {
             Wait.For(() => Output.Contains(text), text);
+        }
+
+        /// <summary>Settings that cannot be read while Broken, as a damaged settings.json.</summary>
+        private sealed class BrokenSettings : IApplicationSettings
+        {
+            public volatile bool Broken;
+
+            public T GetSettings<T>()
+                where T : class
+            {
+                if (Broken)
+                {
+                    throw new InvalidDataException("settings.json cannot be read");
+                }
+
+                return null;
+            }
         }
     }
 }
