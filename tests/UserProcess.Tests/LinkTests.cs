@@ -72,20 +72,21 @@ namespace Torritix.Client.Framework.UserProcess.Tests
             var settings = new BrokenSettings();
             var logFile = new LogFile(Path.GetTempFileName());
             var client = new UserServiceClient(config, settings, new Log("Client", logFile), AgentInfo.GetUserServicePipeName(config.ServiceName), delegate { }, delegate { }) { TimeBetweenPings = 100 };
+            void WaitForState(UserServiceClient.ConnectionState state, string what) => Wait.For(() => client.State == state, what);
             client.StartThread();
-            WaitForOutput("connected session=");
+            WaitForState(UserServiceClient.ConnectionState.Connected, "the link");
 
             // the link drops and the new setup fails: the client is rebuilt once settings are read again
             settings.Broken = true;
             host.Dispose();
-            Wait.For(() => client.State == UserServiceClient.ConnectionState.Faulted, "the failed setup");
+            WaitForState(UserServiceClient.ConnectionState.Faulted, "the failed setup");
             settings.Broken = false;
             host.Start();
-            Wait.For(() => Regex.Matches(Output, "connected session=").Count == 2, "the reconnect");
+            WaitForState(UserServiceClient.ConnectionState.Connected, "the reconnect");
 
             settings.Broken = true;
             host.Dispose();
-            Wait.For(() => client.State == UserServiceClient.ConnectionState.Faulted, "the failed setup");
+            WaitForState(UserServiceClient.ConnectionState.Faulted, "the failed setup");
             client.Dispose();
             Assert.Equal(UserServiceClient.ConnectionState.Disconnected, client.State);
         }
