@@ -4,7 +4,6 @@ using Torritix.Client.Framework.Common;
 using Torritix.Client.Framework.Plugin.UserProcess;
 using System.Diagnostics;
 using Torritix.Client.Framework.Interfaces;
-using Torritix.Client.Framework.Common;
 using System.Threading.Tasks;
 using Torritix.RPC.Management.JsonRPC.Client;
 using Torritix.RPC.Transport;
@@ -28,10 +27,10 @@ namespace Torritix.Client.Framework.UserProcess
 
         private readonly IApplicationSettings _settingsHelper;
         private ConnectionState connectionState;
-        private JsonRpcClientManagement? clientManagement;
+        private JsonRpcClientManagement clientManagement;
         private  PipeClient pipeClient;
 
-        public IUserServiceHost? Proxy { get; private set; }
+        public IUserServiceHost Proxy { get; private set; }
 
 
            /* Constructors/Destructors
@@ -176,8 +175,8 @@ namespace Torritix.Client.Framework.UserProcess
 
             if (clientManagement != null)
             {
-                clientManagement.RpcConnectedEvent -= new EventHandler(OnRpcConnected);
-                clientManagement.RpcDisconnectedEvent -= new EventHandler(OnRpcDisconnected);
+                clientManagement.RpcConnectedEvent -= OnRpcConnected;
+                clientManagement.RpcDisconnectedEvent -= OnRpcDisconnected;
                 clientManagement.Dispose();
                 clientManagement = null;
             }
@@ -283,8 +282,8 @@ namespace Torritix.Client.Framework.UserProcess
                 clientManagement = new JsonRpcClientManagement(Guid.NewGuid(), EndpointUri, pipeClient, traceSource);
 
                 //Register for Return Trip event.
-                clientManagement.RpcConnectedEvent += new EventHandler(OnRpcConnected);
-                clientManagement.RpcDisconnectedEvent += new EventHandler(OnRpcDisconnected);
+                clientManagement.RpcConnectedEvent += OnRpcConnected;
+                clientManagement.RpcDisconnectedEvent += OnRpcDisconnected;
                 clientManagement.Start();
             }
             catch (Exception ex)
@@ -312,8 +311,8 @@ namespace Torritix.Client.Framework.UserProcess
             if (clientManagement != null)
             {
                 clientManagement.Dispose();
-                clientManagement.RpcConnectedEvent -= new EventHandler(OnRpcConnected);
-                clientManagement.RpcDisconnectedEvent -= new EventHandler(OnRpcDisconnected);
+                clientManagement.RpcConnectedEvent -= OnRpcConnected;
+                clientManagement.RpcDisconnectedEvent -= OnRpcDisconnected;
             }
             //try to reconnect.
             SetupClient();
