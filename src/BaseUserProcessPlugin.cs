@@ -243,11 +243,11 @@ namespace Torritix.Client.Framework.UserProcess
         {
             // Param1 is the header and param2 the body; note they are passed to the factory in the
             // reverse order (prompt, header).
-            string str1 = param1 is string ? (string)param1 : string.Empty;
-            string str2 = param2 is string ? (string)param2 : string.Empty;
+            string header = param1 as string ?? string.Empty;
+            string prompt = param2 as string ?? string.Empty;
 
             // we need a msg header
-            if (string.IsNullOrEmpty(str1))
+            if (string.IsNullOrEmpty(header))
             {
                 // A missing or empty header drops the request without logging.
                 return;
@@ -259,7 +259,7 @@ namespace Torritix.Client.Framework.UserProcess
                 if (mutexCreated)
                 {
                     // create the message box dialog
-                    IMessageBoxDialog dialog = messageBoxDialog = CreateMessageBoxDialog(str2, str1, UXDialogButtons.Ok);
+                    IMessageBoxDialog dialog = messageBoxDialog = CreateMessageBoxDialog(prompt, header, UXDialogButtons.Ok);
                     // ShowDialog blocks this request until the user closes the box or
                     // CloseMessageBox runs on another request and clears the field, so the local
                     // is what gets disposed.
@@ -278,27 +278,26 @@ namespace Torritix.Client.Framework.UserProcess
         /// <param name="bShutdown">true if shutdown, othewise false for reboot</param>
         private void DisplayRebootDialog(object param1, object param2, bool bShutdown)
         {
-
-            string str = param2 is string ? (string)param2 : string.Empty;
+            string prompt = param2 as string ?? string.Empty;
 
             // Param1 must be RebootSettings serialized as an XML string; any other type gives null
             // and the request is rejected.
-            RebootSettings settings = param1 is string ? (RebootSettings)XmlHelper.DeserializeObject(typeof(RebootSettings), (string)param1) : null;
+            RebootSettings settings = param1 is string xml ? (RebootSettings)XmlHelper.DeserializeObject(typeof(RebootSettings), xml) : null;
 
             if (settings == null)
             {
                 log.Error("param1 is not a valid RebootSettings object");
                 return;
-            };
+            }
 
             // did we get the mutex
-            using (Mutex mutex = new Mutex(false, global::Torritix.Client.Framework.Plugin.UserProcess.MutexHelper.RebootRequiredMutexId, out var mutexCreated))
+            using (Mutex mutex = new Mutex(false, MutexHelper.RebootRequiredMutexId, out var mutexCreated))
             {
                 if (mutexCreated)
                 {
                     // Reboot and shutdown share the dialog; bShutdown picks the variant. CancelReboot
                     // may clear the field while it shows, so the local is what gets disposed.
-                    IRebootDialog dialog = rebootDialog = CreateRebootDialog(str, bShutdown, settings);
+                    IRebootDialog dialog = rebootDialog = CreateRebootDialog(prompt, bShutdown, settings);
                     dialog.ShowDialog();
                     dialog.Dispose();
                     rebootDialog = null;
@@ -317,7 +316,7 @@ namespace Torritix.Client.Framework.UserProcess
             ToasterMsgResponse response = new ToasterMsgResponse();
             // Param1 must be a ToasterMsgRequest serialized as an XML string; any other type is
             // logged and null is returned.
-            var toasterMsgRequest = param1 is string ? (ToasterMsgRequest)XmlHelper.DeserializeObject(typeof(ToasterMsgRequest), (string)param1) : null;
+            var toasterMsgRequest = param1 is string xml ? (ToasterMsgRequest)XmlHelper.DeserializeObject(typeof(ToasterMsgRequest), xml) : null;
             if (toasterMsgRequest == null)
             {
                 log.Error("param1 is not a valid ToasterMsgRequest object");
