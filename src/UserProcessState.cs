@@ -1,13 +1,3 @@
-using Torritix.Client.Framework.Common;
-using Torritix.Client.Framework.Interfaces;
-using Torritix.Client.Framework.Security;
-using Torritix.Client.Framework.UXLib;
-using System.Threading;
-using Torritix.Client.Framework.Plugin.UserProcess;
-using System.Timers;
-using Timer = System.Timers.Timer;
-
-
 namespace Torritix.Client.Framework.UserProcess
 {
     /// <summary>
