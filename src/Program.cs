@@ -22,13 +22,13 @@ namespace Torritix.Client.Framework.UserProcess
         /// </summary>        
         private Program()
         {
-            /// Confirming integrity of user process by checking Redirection of it's entry path.
+            // Confirming integrity of user process by checking Redirection of it's entry path.
             Assembly assembly = Assembly.GetEntryAssembly();
             // A null entry assembly or a location that is not a file on disk skips the check, and
             // startup continues.
             if (assembly != null && File.Exists(assembly.Location))
             {
-                PathRedirectionReturn result = Security.PathHelper.CheckPathRedirection(assembly.Location);
+                PathRedirectionReturn result = PathHelper.CheckPathRedirection(assembly.Location);
                 // Any result other than Success, not only a detected redirection, aborts startup
                 // with an exception.
                 if (result != PathRedirectionReturn.Success)

@@ -47,7 +47,7 @@ namespace Torritix.Client.Framework.UserProcess
 
             // The caller's log is used when one is given; otherwise a new log is built on logFile,
             // which may itself be null.
-            this.log = (log == null ? new Log("UserProc", logFile) : log);
+            this.log = log ?? new Log("UserProc", logFile);
             this.logFile = logFile;
             this.log.WriteLogHeader();
 
@@ -280,7 +280,7 @@ namespace Torritix.Client.Framework.UserProcess
             if (config == null)
             {
                 // config is checked first because the Mutex name below is derived from it.
-                throw new ArgumentNullException("config");
+                throw new ArgumentNullException(nameof(config));
             }
 
             if (logFile == null)
